@@ -1,0 +1,11 @@
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Windows.Forms;
+using SD = System.Drawing;
+
+namespace RecompfulJoe {
+    /// <summary>
+    /// Fields start null until set; Value stays text for every Kind.
+    /// </summary>
+    internal class Widget { public string Id, Text, Group, Value; public RectangleF R; public Kind Kind; }
+}
