@@ -74,8 +74,8 @@ namespace RecompfulJoe
                     var id = new StringBuilder();
                     for (int i = 0; i < 6; i++) id.Append(h[i] > 32 && h[i] < 127 ? (char)h[i] : '?');
                     uint magic = (uint)(h[0x1C] << 24 | h[0x1D] << 16 | h[0x1E] << 8 | h[0x1F]);
-                    string why = n < h.Length || magic != 0xC2339F3D ? "this file is not a GameCube disc image"
-                               : id.ToString() != "GVJE08" ? "this is disc " + id + ", not the US disc GVJE08" : null;
+                    string why = n < h.Length || magic != 0xC2339F3D ? "not a GameCube disc image"
+                               : id.ToString() != "GVJE08" ? id + " is not the US disc (GVJE08)" : null;
                     if (why != null)
                     {
                         Log("wrong input: " + why);
