@@ -326,8 +326,7 @@ namespace RecompfulJoe
             psi.RedirectStandardError = true;
             psi.StandardOutputEncoding = Encoding.UTF8;
             psi.StandardErrorEncoding = Encoding.UTF8;
-            // EnableRaisingEvents is needed for the Exited handler used by Compile.
-            var pr = new System.Diagnostics.Process { StartInfo = psi, EnableRaisingEvents = true };
+            var pr = new System.Diagnostics.Process { StartInfo = psi };
             if (onOut != null) pr.OutputDataReceived += onOut;
             if (onErr != null) pr.ErrorDataReceived += onErr;
             // Throws if the executable cannot be started; every caller catches this.
@@ -472,6 +471,9 @@ namespace RecompfulJoe
                         }
                     }));
                 };
+                // Raising is turned on after the handler is attached, so a child that has
+                // already exited still raises it.
+                prep.EnableRaisingEvents = true;
             }
             catch (Exception ex)
             {
@@ -1099,11 +1101,12 @@ namespace RecompfulJoe
                           en || (!isPlay && state == St.Ready) ? Color.White : Color.FromArgb(135, 135, 143);
             using (StringFormat f = Center())
             using (GraphicsPath gp = new GraphicsPath())
+            using (FontFamily ff = new FontFamily("Impact"))
             {
                 // Locked PLAY text is moved 30 px right to clear the padlock drawn at centre - 78.
                 float ox = (isPlay && !en) ? 30 : 0;
                 RectangleF tr = new RectangleF(r.X + ox, r.Y, r.Width - ox, r.Height);
-                gp.AddString(label, new FontFamily("Impact"), (int)FontStyle.Regular, size, tr, f);
+                gp.AddString(label, ff, (int)FontStyle.Regular, size, tr, f);
                 // No black outline around black text on yellow.
                 if (!(!isPlay && state == St.NeedsSetup && en))
                     using (Pen pen = new Pen(Color.Black, isPlay ? 6 : 4)) { pen.LineJoin = LineJoin.Round; g.DrawPath(pen, gp); }
