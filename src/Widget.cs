@@ -1,7 +1,4 @@
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Windows.Forms;
-using SD = System.Drawing;
 
 namespace RecompfulJoe {
     /// <summary>
