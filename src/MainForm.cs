@@ -580,7 +580,7 @@ namespace RecompfulJoe
                 // LParam packs the screen point as two signed 16-bit halves, so each is cast
                 // through short. This keeps coordinates negative on monitors left of or above the
                 // primary one.
-                Point p = PointToClient(new Point((int)(short)(lp & 0xFFFF), (int)(short)((lp >> 16) & 0xFFFF)));
+                Point p = PointToClient(new Point((short)(lp & 0xFFFF), (short)((lp >> 16) & 0xFFFF)));
                 int edge = (int)(6 * ds);
                 Size cs = ClientSize;
                 int W = cs.Width, H = cs.Height;
@@ -1015,8 +1015,7 @@ namespace RecompfulJoe
                     float fill = (rr.Width - 4) * progress;
                     // Fills under 1 px are skipped.
                     if (fill > 1)
-                        using (Brush b = new LinearGradientBrush(new RectangleF(rr.X, rr.Y, rr.Width, rr.Height),
-                                Yellow, Color.FromArgb(255, 140, 0), 0f))
+                        using (Brush b = new LinearGradientBrush(rr, Yellow, Color.FromArgb(255, 140, 0), 0f))
                             g.FillRectangle(b, rr.X + 2, rr.Y + 2, fill, rr.Height - 4);
                     using (Pen pen = new Pen(Color.White, 2)) g.DrawRectangle(pen, rr.X, rr.Y, rr.Width, rr.Height);
                 }
