@@ -1103,8 +1103,8 @@ namespace RecompfulJoe
             using (FontFamily ff = new FontFamily("Impact"))
             {
                 // Locked PLAY text is moved 30 px right to clear the padlock drawn at centre - 78.
-                float ox = (isPlay && !en) ? 30 : 0;
-                RectangleF tr = new RectangleF(r.X + ox, r.Y, r.Width - ox, r.Height);
+                float dx = (isPlay && !en) ? 30 : 0;
+                RectangleF tr = new RectangleF(r.X + dx, r.Y, r.Width - dx, r.Height);
                 gp.AddString(label, ff, (int)FontStyle.Regular, size, tr, f);
                 // No black outline around black text on yellow.
                 if (!(!isPlay && state == St.NeedsSetup && en))
